@@ -1,0 +1,202 @@
+namespace DMCStack.Formats
+{
+    using DMCStack.Common;
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Drawing;
+
+    /// <summary>
+    /// Chooses which of an item's resources a renderer can play, judged against the renderer's
+    /// comma-separated sink protocol list.
+    /// </summary>
+    internal class ProtocolHelper
+    {
+        private List<ProtocolInfo> protocolInfos;
+        private PlayListItem playListItem;
+
+        internal List<ProtocolInfo> ProtocolInfos
+        {
+            get { return protocolInfos; }
+            set { protocolInfos = value; }
+        }
+
+        public ProtocolHelper(string data, PlayListItem item)
+        {
+            this.protocolInfos = ProtocolInfoParser.GetProtocolInfos(data);
+            this.playListItem = item;
+        }
+
+        /// <summary>
+        /// Compares protocol:network:format:extra strings, where "*" on either side matches. NONE
+        /// means a mismatch in the first three fields or any exception, such as fewer than four
+        /// fields. THREE means those fields match. FOUR also needs a wildcard fourth field or an
+        /// equal DLNA.ORG_PN. For example, "http-get:*:video/mp4:DLNA.ORG_PN=X" against
+        /// "http-get:*:video/mp4:*" gives FOUR.
+        /// </summary>
+        public static Resolution.ProtocolInfoSubstring IsMatch(string s1, string s2)
+        {
+            Resolution.ProtocolInfoSubstring noMatch = Resolution.ProtocolInfoSubstring.NONE;
+            try
+            {
+                string[] strArray = s1.Split(new char[] { ':' });
+                string[] strArray2 = s2.Split(new char[] { ':' });
+                int index = 0;
+                while (index < 3)
+                {
+                    if (strArray[index] != "*" && strArray2[index] != "*" && strArray[index] != strArray2[index])
+                    {
+                        return noMatch;
+                    }
+                    index++;
+                }
+                noMatch = Resolution.ProtocolInfoSubstring.THREE;
+                if (strArray[3] == "*" || strArray2[3] == "*")
+                {
+                    noMatch = Resolution.ProtocolInfoSubstring.FOUR;
+                    return noMatch;
+                }
+                strArray = strArray[3].Split(new char[] { ';' });
+                strArray2 = strArray2[3].Split(new char[] { ';' });
+
+                Dictionary<string, string> d1 = new Dictionary<string, string>();
+                Dictionary<string, string> d2 = new Dictionary<string, string>();
+
+                foreach (string s in strArray)
+                {
+                    string[] kv = s.Split(new char[] { '=' });
+                    if (kv.Length == 2)
+                    {
+                        // A duplicate key throws, and the catch returns NONE even when the first
+                        // three fields matched.
+                        d1.Add(kv[0], kv[1]);
+                    }
+                }
+
+                foreach (string s in strArray2)
+                {
+                    string[] kv = s.Split(new char[] { '=' });
+                    if (kv.Length == 2)
+                    {
+                        d2.Add(kv[0], kv[1]);
+                    }
+                }
+
+                if (d1.ContainsKey("DLNA.ORG_PN") && d2.ContainsKey("DLNA.ORG_PN") &&
+                    d1["DLNA.ORG_PN"] == d2["DLNA.ORG_PN"])
+                {
+                    noMatch = Resolution.ProtocolInfoSubstring.FOUR;
+                    return noMatch;
+                }
+                return noMatch;
+            }
+            catch
+            {
+                return noMatch;
+            }
+        }
+
+        public List<Resolution> GetPossibleMatches(IEnumerable<Resolution> resolutions)
+        {
+            List<Resolution> list = null;
+            List<Resolution> list2 = new List<Resolution>();
+            List<Resolution> list3 = new List<Resolution>();
+            bool flag = false;
+            foreach (Resolution resolution in resolutions)
+            {
+                // Resources without "CI=1" are accepted at THREE or FOUR; those with it need FOUR.
+                // The break adds each resource at most once. MatchPart holds the result of the
+                // last sink entry tried.
+                flag = !resolution.Protocol.Contains("CI=1");
+                foreach (ProtocolInfo info in protocolInfos)
+                {
+                    resolution.MatchPart = IsMatch(resolution.Protocol, info.OriginalString);
+                    if (flag)
+                    {
+                        if ((resolution.MatchPart == Resolution.ProtocolInfoSubstring.THREE) || (resolution.MatchPart == Resolution.ProtocolInfoSubstring.FOUR))
+                        {
+                            list2.Add(resolution);
+                            break;
+                        }
+                        continue;
+                    }
+                    if (resolution.MatchPart == Resolution.ProtocolInfoSubstring.FOUR)
+                    {
+                        list3.Add(resolution);
+                        break;
+                    }
+                }
+            }
+            // When any "CI=1" resource fully matched, only those are returned.
+            list = (list3.Count > 0) ? list3 : list2;
+            // A null item gets the video ordering. LibraryContainer itself is not null-checked.
+            if ((playListItem != null) && playListItem.LibraryContainer.IsMusicItem)
+            {
+                list.Sort(new Comparison<Resolution>(this.BestMatchMusicTrack));
+                return list;
+            }
+            list.Sort(new Comparison<Resolution>(this.BestMatch));
+            return list;
+        }
+
+        /// <summary>
+        /// http sorts before rtsp, and equal sizes tie. Aspect ratio is truncated to one decimal,
+        /// so 1920x1080 and 1280x720 both give 1.7, and the larger area comes first. Otherwise the
+        /// wider ratio sorts first.
+        /// </summary>
+        private int BestMatch(Resolution a, Resolution b)
+        {
+            if (a.Protocol.StartsWith("rtsp") && b.Protocol.StartsWith("http"))
+            {
+                return 1;
+            }
+            if (a.Protocol.StartsWith("http") && b.Protocol.StartsWith("rtsp"))
+            {
+                return -1;
+            }
+            if (a.Size == b.Size)
+            {
+                return 0;
+            }
+            double num = Math.Truncate((double)(((double)a.Size.Width) / ((double)a.Size.Height)) * 10.0) / 10.0;
+            double num2 = Math.Truncate((double)(((double)b.Size.Width) / ((double)b.Size.Height)) * 10.0) / 10.0;
+            if (num == num2)
+            {
+                if ((a.Size.Height * a.Size.Width) >= (b.Size.Height * b.Size.Width))
+                {
+                    return -1;
+                }
+                return 1;
+            }
+            if (!(num < num2))
+            {
+                return -1;
+            }
+            return 1;
+        }
+
+        /// <summary>
+        /// audio/L16 sorts last. Otherwise the higher bitrate comes first, and equal bitrates tie.
+        /// </summary>
+        private int BestMatchMusicTrack(Resolution a, Resolution b)
+        {
+            if (a.Protocol.Contains("audio/L16") && !b.Protocol.Contains("audio/L16"))
+            {
+                return 1;
+            }
+            if (!a.Protocol.Contains("audio/L16") && b.Protocol.Contains("audio/L16"))
+            {
+                return -1;
+            }
+            if ((a.Bitrate >= b.Bitrate) && (a.Bitrate <= b.Bitrate))
+            {
+                return 0;
+            }
+            if (a.Bitrate < b.Bitrate)
+            {
+                return 1;
+            }
+            return -1;
+        }
+    }
+}
