@@ -887,7 +887,7 @@ namespace DMCStack.Common
                     {
                         // BrowseMetadata with start 0 and count 1 asks for this entry's own record
                         // only, not its children.
-                        cds.Browse(Id, "BrowseMetadata", "*", 0u, 1u, string.Empty, ref result, ref numberReturned, ref totalMatches, ref updateId);
+                        cds.Browse(Id, "BrowseMetadata", "*", 0u, 1u, string.Empty, out result, out numberReturned, out totalMatches, out updateId);
                     }
                 }
                 catch (COMException ex)

@@ -2,6 +2,7 @@ namespace DMCStack.MediaRenderer
 {
     using DMCStack.Common;
     using DMCStack.Formats;
+    using DMCStack.Utils;
     using System;
     using System.Net;
     using System.Runtime.InteropServices;

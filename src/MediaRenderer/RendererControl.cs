@@ -556,7 +556,7 @@ namespace DMCStack.MediaRenderer
                         // Asks the server for the single metadata record of this object, with all
                         // properties. If Browse throws, empty metadata is sent rather than the
                         // cached value.
-                        contentDirectory.Browse(item.LibraryContainer.Id, "BrowseMetadata", "*", 0, 1, string.Empty, ref Result, ref pdwTotalMatches, ref pud, ref puId);
+                        contentDirectory.Browse(item.LibraryContainer.Id, "BrowseMetadata", "*", 0, 1, string.Empty, out Result, out pdwTotalMatches, out pud, out puId);
                     }
                     catch
                     {

@@ -760,7 +760,7 @@ namespace DMCStack.MediaServerAggregation
 
             try
             {
-                serviceCD.Browse(targetID, "BrowseMetadata", "*", startingIndex, requestedCount, string.Empty, ref bstrResult, ref numberReturned, ref totalMatches, ref updateID);
+                serviceCD.Browse(targetID, "BrowseMetadata", "*", startingIndex, requestedCount, string.Empty, out bstrResult, out numberReturned, out totalMatches, out updateID);
             }
             catch (System.Runtime.InteropServices.COMException e)
             {
