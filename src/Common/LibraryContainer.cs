@@ -1040,7 +1040,7 @@ namespace DMCStack.Common
             {
                 // ReleaseComObject lowers the runtime wrapper's count, so other holders of the
                 // same object may lose it too.
-                if (InternalObject != null)
+                if (InternalObject != null && Marshal.IsComObject(InternalObject))
                     Marshal.ReleaseComObject(InternalObject);
                 InternalObject = null;
                 disposed = true;

@@ -316,7 +316,7 @@ namespace DMCStack.MediaRenderer
             {
                 return;
             }
-            if (InternalDevice != null)
+            if (InternalDevice != null && Marshal.IsComObject(InternalDevice))
             {
                 Marshal.ReleaseComObject(InternalDevice);
             }

@@ -301,6 +301,8 @@ namespace DMCStack.MediaRenderer
                     // This exception lands in the catch below, which does the teardown.
                     throw new StandardErrorException(StandardError.Play);
                 }
+                // A refused connection completes at once; EndConnect throws for it.
+                tc.EndConnect(ar);
 
             }
             catch (Exception ex)
@@ -800,11 +802,11 @@ namespace DMCStack.MediaRenderer
             catch (SystemException e)
             {
                 Logger.Log(LogLevel.OFF, "Init error: ", e);
-                if (this.transport != null)
+                if (this.transport != null && Marshal.IsComObject(this.transport.Transport))
                     Marshal.ReleaseComObject(this.transport.Transport);
-                if (this.rendererClass != null)
+                if (this.rendererClass != null && Marshal.IsComObject(this.rendererClass))
                     Marshal.ReleaseComObject(this.rendererClass);
-                if (this.connectionManager != null)
+                if (this.connectionManager != null && Marshal.IsComObject(this.connectionManager))
                     Marshal.ReleaseComObject(this.connectionManager);
                 this.transport = null;
                 this.rendererClass = null;
@@ -927,9 +929,9 @@ namespace DMCStack.MediaRenderer
         {
             if (!this.disposed)
             {
-                if(this.transport != null) Marshal.ReleaseComObject(this.transport.Transport);
-                if(this.rendererClass != null) Marshal.ReleaseComObject(this.rendererClass);
-                if(this.connectionManager != null) Marshal.ReleaseComObject(this.connectionManager);
+                if(this.transport != null && Marshal.IsComObject(this.transport.Transport)) Marshal.ReleaseComObject(this.transport.Transport);
+                if(this.rendererClass != null && Marshal.IsComObject(this.rendererClass)) Marshal.ReleaseComObject(this.rendererClass);
+                if(this.connectionManager != null && Marshal.IsComObject(this.connectionManager)) Marshal.ReleaseComObject(this.connectionManager);
                 this.transport = null;
                 this.rendererClass = null;
                 this.connectionManager = null;

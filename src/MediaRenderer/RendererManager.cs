@@ -54,6 +54,7 @@ namespace DMCStack.MediaRenderer
                 var device = (UPnPDevice)dev;
                 Renderer rend = new Renderer
                 {
+                    RendererManager = this,
                     InternalDevice = (UPNPAVTOOLKITlib.IUPnPDevice)dev,
                     UniqueDeviceName = device.UniqueDeviceName,
                     Name = Helper.FormatFriendlyName(device.FriendlyName),

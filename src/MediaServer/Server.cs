@@ -129,7 +129,8 @@ namespace DMCStack.MediaServer
 
                     // Releases each page's collection at once instead of leaving the COM reference
                     // to the finalizer.
-                    Marshal.ReleaseComObject(objects);
+                    if (Marshal.IsComObject(objects))
+                        Marshal.ReleaseComObject(objects);
                 }
                 // Sorting runs once after all pages, so the order holds across the whole result,
                 // not just within a page.
@@ -434,7 +435,7 @@ namespace DMCStack.MediaServer
         {
             if (!this.disposed)
             {
-                if (this.InternalDevice != null)
+                if (this.InternalDevice != null && Marshal.IsComObject(this.InternalDevice))
                     Marshal.ReleaseComObject(this.InternalDevice);
 
                 this.InternalDevice = null;

@@ -43,7 +43,8 @@ namespace DMCStack.MediaServer
 
         /// <summary>
         /// Looks up one device with its own finder and returns null if it is not found. Otherwise
-        /// it replaces any map entry for that UDN and notifies no observers.
+        /// it replaces any map entry for that UDN with a server bound to this manager and notifies
+        /// no observers.
         /// </summary>
         public Server FindByUDN(string udn)
         {
@@ -54,6 +55,7 @@ namespace DMCStack.MediaServer
                 var mdsDevice = (device as UPnPDevice);
 
                 var server = new Server();
+                server.ServerManager = this;
                 server.InternalDevice = (UPNPAVTOOLKITlib.IUPnPDevice)device;
                 server.UniqueDeviceName = mdsDevice.UniqueDeviceName;
                 server.Name = Helper.FormatFriendlyName(mdsDevice.FriendlyName);

@@ -498,7 +498,8 @@ namespace DMCStack.MediaServerAggregation
                     }
                 }
 
-                Marshal.FinalReleaseComObject(itemColl);
+                if (Marshal.IsComObject(itemColl))
+                    Marshal.FinalReleaseComObject(itemColl);
                 itemColl = null;
 
                 // Pages through the children 50 at a time. For example, with 120 matches the start
@@ -716,7 +717,8 @@ namespace DMCStack.MediaServerAggregation
                         
                     }
 
-                    Marshal.FinalReleaseComObject(itemColl);
+                    if (Marshal.IsComObject(itemColl))
+                        Marshal.FinalReleaseComObject(itemColl);
                     itemColl = null;
 
                     startingIndex += numberReturned;

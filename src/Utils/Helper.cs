@@ -236,6 +236,8 @@ namespace DMCStack.Utils
                 {
                     throw new DMCStack.MediaRenderer.StandardErrorException(DMCStack.MediaRenderer.StandardError.Generic);
                 }
+                // A refused connection completes at once; EndConnect throws for it.
+                client.EndConnect(result);
                 return isSuccess;                
             }
             catch (Exception)
