@@ -31,6 +31,14 @@ namespace DMCStack.Tests
         public static string Folder { get; private set; }
 
         /// <summary>
+        /// The DIDL-Lite content of Data/library.xml.
+        /// </summary>
+        public static string Library
+        {
+            get { return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "library.xml")); }
+        }
+
+        /// <summary>
         /// Waits until the log file holds the text, and returns the whole file.
         /// </summary>
         public static string WaitForLog(string text)
