@@ -943,14 +943,11 @@ namespace DMCStack.MediaServerAggregation
                     settings.Indent = true;
                     settings.Encoding = new UTF8Encoding();
                     XmlWriter writer = XmlWriter.Create(Path.Combine(CacheFolder, fileName), settings);
-                    // Wraps the serialized collection in an extra Items element. Note that the
-                    // reader deserializes the file as a LibraryCollection root.
-                    writer.WriteStartElement("Items");
+                    // The collection is the document's root, as LoadCacheFromFile reads it.
                     lock (writer)
                     {
                         serializer.Serialize(writer, lc);
                     }
-                    writer.WriteEndElement();
                     writer.Close();
                 }
                 catch (Exception e)
