@@ -458,7 +458,7 @@ namespace DMCStack.MediaRenderer
                     temp = temp.Substring(0, 10);
             }
             builder.Append(")");
-            logger.Log(LogLevel.DEBUG, "Action: ", builder.ToString());
+            logger.Log(LogLevel.DEBUG, "Action: {0}", builder.ToString());
         }
     }
 }
