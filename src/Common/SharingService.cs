@@ -42,7 +42,7 @@ namespace DMCStack.Common
                     Type type = this.assembly.GetType("WMLSS.WindowsMediaLibrarySharingServicesClass");
                     object target = this.assembly.CreateInstance(type.FullName);
                     // new object[1] passes a single null argument.
-                    type.InvokeMember("showShareMediaCPL", BindingFlags.InvokeMethod | BindingFlags.Public, null, target, new object[1]);
+                    type.InvokeMember("showShareMediaCPL", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, target, new object[1]);
                 }
             }
             catch (Exception exception)
@@ -62,8 +62,8 @@ namespace DMCStack.Common
                     object target = this.assembly.CreateInstance(type.FullName);
                     // Both properties receive the same value. A failure here is only logged, and
                     // the check below still runs.
-                    type.InvokeMember("userHomeMediaSharingState", BindingFlags.SetProperty | BindingFlags.Public, null, target, new object[] { value });
-                    type.InvokeMember("allowSharingToAllDevices", BindingFlags.SetProperty | BindingFlags.Public, null, target, new object[] { value });
+                    type.InvokeMember("userHomeMediaSharingState", BindingFlags.SetProperty | BindingFlags.Public | BindingFlags.Instance, null, target, new object[] { value });
+                    type.InvokeMember("allowSharingToAllDevices", BindingFlags.SetProperty | BindingFlags.Public | BindingFlags.Instance, null, target, new object[] { value });
                 }
             }
             catch (Exception exception)
@@ -90,7 +90,7 @@ namespace DMCStack.Common
                 {
                     Type type = this.assembly.GetType("WMLSS.WindowsMediaLibrarySharingServicesClass");
                     object target = this.assembly.CreateInstance(type.FullName);
-                    type.InvokeMember("setAuthorizationState", BindingFlags.Public | BindingFlags.InvokeMethod, null, target, new object[] { MacAddress, flag });
+                    type.InvokeMember("setAuthorizationState", BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod, null, target, new object[] { MacAddress, flag });
                 }
             }
             catch (Exception exception)
@@ -112,7 +112,7 @@ namespace DMCStack.Common
                 {
                     Type type = this.assembly.GetType("WMLSS.WindowsMediaLibrarySharingServicesClass");
                     object target = this.assembly.CreateInstance(type.FullName);
-                    return (bool) type.InvokeMember("userHomeMediaSharingState", BindingFlags.GetProperty | BindingFlags.Public, null, target, null);
+                    return (bool) type.InvokeMember("userHomeMediaSharingState", BindingFlags.GetProperty | BindingFlags.Public | BindingFlags.Instance, null, target, null);
                 }
             }
             catch (Exception exception)
@@ -131,7 +131,7 @@ namespace DMCStack.Common
                 {
                     Type type = this.assembly.GetType("WMLSS.WindowsMediaLibrarySharingServicesClass");
                     object target = this.assembly.CreateInstance(type.FullName);
-                    return (string) type.InvokeMember("userHomeMediaSharingLibraryName", BindingFlags.GetProperty | BindingFlags.Public, null, target, null);
+                    return (string) type.InvokeMember("userHomeMediaSharingLibraryName", BindingFlags.GetProperty | BindingFlags.Public | BindingFlags.Instance, null, target, null);
                 }
             }
             catch (Exception exception)
@@ -150,7 +150,7 @@ namespace DMCStack.Common
                 {
                     Type type = this.assembly.GetType("WMLSS.WindowsMediaLibrarySharingServicesClass");
                     object target = this.assembly.CreateInstance(type.FullName);
-                    type.InvokeMember("userHomeMediaSharingLibraryName", BindingFlags.SetProperty | BindingFlags.Public, null, target, new object[] { name });
+                    type.InvokeMember("userHomeMediaSharingLibraryName", BindingFlags.SetProperty | BindingFlags.Public | BindingFlags.Instance, null, target, new object[] { name });
                 }
             }
             catch (Exception exception)
