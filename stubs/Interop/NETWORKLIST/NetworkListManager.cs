@@ -9,9 +9,7 @@ namespace NETWORKLIST
 
     public enum NLM_ENUM_NETWORK
     {
-        NLM_ENUM_NETWORK_CONNECTED = 1,
-        NLM_ENUM_NETWORK_DISCONNECTED = 2,
-        NLM_ENUM_NETWORK_ALL = 3
+        NLM_ENUM_NETWORK_CONNECTED = 1
     }
 
     public enum NLM_NETWORK_CATEGORY

@@ -40,7 +40,7 @@ namespace UPNPLib
 
     public class UPnPDeviceFinderClass : IUPnPDeviceFinder, IUPnPHttpHeaderControl, IUPnPAddressFamilyControl
     {
-        public const string LocationsVariable = "UPNP_DEVICE_LOCATIONS";
+        private const string LocationsVariable = "UPNP_DEVICE_LOCATIONS";
 
         private const int IPv4 = 1;
         private const int IPv6 = 2;
