@@ -7,6 +7,7 @@ namespace UPNPAVTOOLKITlib
     using System.Collections.Generic;
     using System.Globalization;
     using System.IO;
+    using System.Linq;
     using System.Net;
     using System.Net.Sockets;
     using System.Runtime.InteropServices;
@@ -59,11 +60,11 @@ namespace UPNPAVTOOLKITlib
                 XmlDocument lastChange = new XmlDocument();
                 lastChange.XmlResolver = null;
                 lastChange.LoadXml(property.InnerText);
-                foreach (XmlElement instance in lastChange.DocumentElement.ChildNodes.OfType())
+                foreach (XmlElement instance in lastChange.DocumentElement.ChildNodes.OfType<XmlElement>())
                 {
                     if (instance.LocalName == "InstanceID" && instance.GetAttribute("val") == InstanceID.ToString(CultureInfo.InvariantCulture))
                     {
-                        foreach (XmlElement variable in instance.ChildNodes.OfType())
+                        foreach (XmlElement variable in instance.ChildNodes.OfType<XmlElement>())
                         {
                             Deliver(pSubscriber, variable.LocalName, variable.GetAttribute("val"));
                         }
@@ -256,9 +257,9 @@ namespace UPNPAVTOOLKITlib
                     XmlDocument propertySet = new XmlDocument();
                     propertySet.XmlResolver = null;
                     propertySet.LoadXml(Encoding.UTF8.GetString(body));
-                    foreach (XmlElement property in propertySet.DocumentElement.ChildNodes.OfType())
+                    foreach (XmlElement property in propertySet.DocumentElement.ChildNodes.OfType<XmlElement>())
                     {
-                        foreach (XmlElement variable in property.ChildNodes.OfType())
+                        foreach (XmlElement variable in property.ChildNodes.OfType<XmlElement>())
                         {
                             onProperty(variable);
                         }
@@ -282,18 +283,6 @@ namespace UPNPAVTOOLKITlib
                 head.Append((char)b);
             }
             return head.ToString(0, head.Length - 4);
-        }
-    }
-
-    internal static class XmlNodeListExtensions
-    {
-        public static IEnumerable<XmlElement> OfType(this XmlNodeList nodes)
-        {
-            foreach (XmlNode node in nodes)
-            {
-                if (node is XmlElement)
-                    yield return (XmlElement)node;
-            }
         }
     }
 }
