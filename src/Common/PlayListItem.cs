@@ -159,6 +159,8 @@ namespace DMCStack.Common
         /// </summary>
         public List<Resolution> AllSupportedResolutions()
         {
+            FinishLoad();
+
             List<Resolution> resolutions = new List<Resolution>();
 
             int index = 0;
