@@ -77,18 +77,13 @@ namespace DMCStack.Tests
         private readonly Process process;
 
         public StandInServer(string udn, string contentXml)
-            : this(udn, contentXml, FreePort())
-        {
-        }
-
-        public StandInServer(string udn, string contentXml, int port)
         {
             this.Udn = udn;
-            this.Port = port;
-            this.ContentFile = Path.Combine(TestEnvironment.Folder, "content-" + Guid.NewGuid().ToString("N") + ".xml");
-            File.WriteAllText(this.ContentFile, contentXml);
+            this.Port = FreePort();
+            string contentFile = Path.Combine(TestEnvironment.Folder, "content-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(contentFile, contentXml);
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MediaServer.exe");
-            this.process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" \"{3}\"", exe, port, this.ContentFile, udn))
+            this.process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" \"{3}\"", exe, this.Port, contentFile, udn))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -101,8 +96,6 @@ namespace DMCStack.Tests
         public string Udn { get; private set; }
 
         public int Port { get; private set; }
-
-        public string ContentFile { get; private set; }
 
         public string Location
         {
