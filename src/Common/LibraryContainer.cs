@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 using System.Security.Permissions;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Serialization;
 using DMCStack.MediaServer;
 using UPNPAVTOOLKITlib;
@@ -68,9 +69,9 @@ namespace DMCStack.Common
 
         public LibraryContainer()
         {
-            // Every constructor chains here, including the deserialization constructor through
-            // none, so restored entries are not counted.
-            LibraryContainer.numItems++;
+            // Every constructor chains here, the deserialization constructor too, so restored
+            // entries are counted. Entries are made and finalized on different threads.
+            Interlocked.Increment(ref LibraryContainer.numItems);
         }
 
         public LibraryContainer(IServerManager manager)
@@ -102,7 +103,7 @@ namespace DMCStack.Common
         ~LibraryContainer()
         {
             Dispose(false);
-            LibraryContainer.numItems--;
+            Interlocked.Decrement(ref LibraryContainer.numItems);
         }
 
         [XmlElement]
@@ -556,8 +557,8 @@ namespace DMCStack.Common
             get
             {
                 // Resolves the server lazily from the saved device name, for entries restored from
-                // storage.
-                if (server == null && manager != null)
+                // storage. A device the manager doesn't know leaves it null.
+                if (server == null && manager != null && manager.Present(UniqueDeviceName))
                 {
                     server = manager.GetActiveByUDN(UniqueDeviceName);
                 }
@@ -860,10 +861,11 @@ namespace DMCStack.Common
             {
                 return;
             }
-            // FindByUDN is used here, while the Server getter uses GetActiveByUDN.
+            // FindByUDN is used here, while the Server getter uses GetActiveByUDN. The field is set
+            // directly, since the setter can't take the null of a device that isn't found.
             if (Server == null && manager != null)
             {
-                Server = manager.FindByUDN(UniqueDeviceName);
+                server = manager.FindByUDN(UniqueDeviceName);
             }
             // Without a server nothing is loaded and loaded stays false, so a later call tries
             // again.
@@ -892,8 +894,8 @@ namespace DMCStack.Common
                 }
                 catch (COMException ex)
                 {
-                    // A failed Browse is swallowed. The code goes on with the unchanged result and
-                    // still marks the entry loaded.
+                    // A failed Browse leaves the result empty, so Init below throws and the entry
+                    // is not marked loaded.
                     int errorCode = ex.ErrorCode;
                 }
                 UPnPObjectCollectionClass objects = new UPnPObjectCollectionClass();
@@ -911,6 +913,11 @@ namespace DMCStack.Common
             }
             catch
             {
+            }
+            finally
+            {
+                if (cds != null && Marshal.IsComObject(cds))
+                    Marshal.ReleaseComObject(cds);
             }
         }
 
@@ -937,7 +944,7 @@ namespace DMCStack.Common
 
         /// <summary>
         /// Binds a new content directory client to the given device. One is created for each
-        /// FinishLoad call.
+        /// FinishLoad call, which releases it.
         /// </summary>
         private ContentDirectoryClass GetContentDirectory(IUPnPDevice device)
         {
@@ -952,6 +959,7 @@ namespace DMCStack.Common
         /// Type must stay identical on both sides, or restored entries lose data or fail.
         /// </summary>
         protected LibraryContainer(SerializationInfo info, StreamingContext context)
+            : this()
         {
             UniqueDeviceName = info.GetString("a");
             Id = info.GetString("b");

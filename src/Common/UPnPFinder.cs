@@ -45,16 +45,22 @@ namespace DMCStack.Common
                     deviceFinder.AddRequestHeaders("User-Agent: DLNADOC/1.50\r\n");
                     ((IUPnPAddressFamilyControl)this.deviceFinder).SetAddressFamily(1);
                 }
+                else if (this.finderID != 0)
+                {
+                    // A new search replaces the earlier one on the same finder.
+                    this.deviceFinder.CancelAsyncFind(this.finderID);
+                }
                 // This object receives the callbacks. Only the latest search ID is kept, so
                 // Dispose cancels just the most recent Find.
                 num = this.deviceFinder.CreateAsyncFind(type, 0, this);
                 this.finderID = num;
                 this.deviceFinder.StartAsyncFind(num);
             }
-            catch (SystemException)
+            catch (SystemException exception)
             {
                 // On failure the COM finder is released and cleared, so the next call builds a
                 // fresh one. Exceptions that are not SystemException propagate.
+                this.logger.Log(LogLevel.CRITICAL, "Discovery failed to start.", exception);
                 if (this.deviceFinder != null)
                 {
                     Marshal.ReleaseComObject(this.deviceFinder);

@@ -212,6 +212,8 @@ namespace DMCStack.MediaServer
 
                     }
 
+                    if (Marshal.IsComObject(objects))
+                        Marshal.ReleaseComObject(objects);
                 }
                 containers.Sort(SortContainerByName);
             }
@@ -356,7 +358,8 @@ namespace DMCStack.MediaServer
                     try
                     {
                         // "*" requests every metadata property for each match.
-                        directory.Search(lc == null ? "0" : lc.Id, filterStr, "*", BrowseIndex1, 200, String.Empty, out result, out numberReturned1, out totalMatches1, out updateID1);
+                        lock(this)
+                            directory.Search(lc == null ? "0" : lc.Id, filterStr, "*", BrowseIndex1, 200, String.Empty, out result, out numberReturned1, out totalMatches1, out updateID1);
                     }
                     catch (COMException e)
                     {
@@ -379,6 +382,9 @@ namespace DMCStack.MediaServer
                         if (ContainerValidator.FromServer(this.InternalDevice).IsValid(pObject.Id))
                             containers.Add(new LibraryContainer(this, pObject));
                     }
+
+                    if (Marshal.IsComObject(objects))
+                        Marshal.ReleaseComObject(objects);
                 }
 
                 containers.Sort(SortContainerByName);

@@ -16,8 +16,8 @@ namespace DMCStack.MediaServer
         FileLogger Logger = FileLogger.Instance;
 
         /// <summary>
-        /// Keyed by UniqueDeviceName. Present, GetActiveByUDN, CheckAccess and the UPnP callbacks
-        /// lock on this dictionary itself.
+        /// Keyed by UniqueDeviceName. FindByUDN, Present, GetActiveByUDN, CheckAccess and the UPnP
+        /// callbacks lock on this dictionary itself.
         /// </summary>
         Dictionary<string, Server> ServerMap = new Dictionary<string, Server>();
         
@@ -63,7 +63,10 @@ namespace DMCStack.MediaServer
                 server.Description = mdsDevice.Description;
                 server.IPAddress = Helper.GetDeviceIPAddress((UPNPAVTOOLKITlib.IUPnPDevice)device);
 
-                ServerMap[mdsDevice.UniqueDeviceName] = server;
+                lock (ServerMap)
+                {
+                    ServerMap[mdsDevice.UniqueDeviceName] = server;
+                }
 
                 return server;
             }            

@@ -76,8 +76,9 @@ namespace DMCStack.MediaServerAggregation
             set
             {
                 this.excludingClassString = value;
-                // Null is not accepted, because Split runs directly on the value.
-                this.excludingClasses = this.excludingClassString.Split(';');
+                // Null is not accepted, because Split runs directly on the value. Empty entries,
+                // as from a trailing ';', are dropped, since every class contains "".
+                this.excludingClasses = this.excludingClassString.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             }
         }
 
@@ -475,8 +476,7 @@ namespace DMCStack.MediaServerAggregation
                     {
                         var isExcluded = false;
                         // Exclusion is a substring match against each entry of the
-                        // semicolon-separated setting. An empty entry, for example from a trailing
-                        // ';', matches every class and excludes all containers.
+                        // semicolon-separated setting.
                         foreach (var c in this.excludingClasses)
                         {
                             if (item.Class.Contains(c))
@@ -920,12 +920,18 @@ namespace DMCStack.MediaServerAggregation
                     XmlSerializer formatter = new XmlSerializer(typeof(List<LibraryContainer>));
                     FileStream fs = new FileStream(Path.Combine(CacheFolder, fileName), FileMode.Create);
 
-                    // Serialization from DLNA library object 
-                    lock (formatter)
+                    try
                     {
-                        formatter.Serialize(fs, lc.Items);
+                        // Serialization from DLNA library object
+                        lock (formatter)
+                        {
+                            formatter.Serialize(fs, lc.Items);
+                        }
                     }
-                    fs.Close();
+                    finally
+                    {
+                        fs.Close();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -943,12 +949,18 @@ namespace DMCStack.MediaServerAggregation
                     settings.Indent = true;
                     settings.Encoding = new UTF8Encoding();
                     XmlWriter writer = XmlWriter.Create(Path.Combine(CacheFolder, fileName), settings);
-                    // The collection is the document's root, as LoadCacheFromFile reads it.
-                    lock (writer)
+                    try
                     {
-                        serializer.Serialize(writer, lc);
+                        // The collection is the document's root, as LoadCacheFromFile reads it.
+                        lock (writer)
+                        {
+                            serializer.Serialize(writer, lc);
+                        }
                     }
-                    writer.Close();
+                    finally
+                    {
+                        writer.Close();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -1152,9 +1164,8 @@ namespace DMCStack.MediaServerAggregation
                     {
                         this.OneAggregationUpdated(this, new EventArgs());
                     }
-                    // The finishing thread is the one being stopped, so it cannot signal ExitEvent
-                    // while it waits here. StopThread therefore waits the full 5000 ms and then
-                    // calls Abort on the current thread.
+                    // The finishing thread is the one being stopped. ThreadInfo set ExitEvent before
+                    // raising ThreadCompleted, so StopThread returns at once without Abort.
                     this.StopThread(foundThreadInfo);
                     foundThreadInfo.MyThread = null;
                     foundThreadInfo = null; 
@@ -1196,9 +1207,8 @@ namespace DMCStack.MediaServerAggregation
             if (set.MyThread != null)
             {
                 set.CancelEvent.Set();
-                // Gives the worker up to 5000 ms to exit after cancel, then aborts it. Nothing
-                // shown here sets ExitEvent, so every stop of a live thread waits the full 5000 ms
-                // before Abort.
+                // Gives the worker up to 5000 ms to exit after cancel, then aborts it. The worker
+                // sets ExitEvent through ThreadInfo.RaiseCompletedEvent when it finishes.
                 if (set.ExitEvent.WaitOne(5000) == false)
                 {
                     set.MyThread.Abort();

@@ -307,10 +307,14 @@ namespace DMCStack.MediaServerAggregation
         /// <returns></returns>
         public bool UniqueItem(LibraryContainer item)
         {
-            // Returns true when no item shares the UniqueTag. It is a linear scan without a lock.
-            if (Items.FirstOrDefault(lc => lc.UniqueTag.Equals(item.UniqueTag)) != null)
+            // Returns true when no item shares the UniqueTag. It is a linear scan under the lock
+            // that inserts and removes take.
+            lock (Items)
             {
-                return false;
+                if (Items.FirstOrDefault(lc => lc.UniqueTag.Equals(item.UniqueTag)) != null)
+                {
+                    return false;
+                }
             }
 
             return true;

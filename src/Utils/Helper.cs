@@ -254,6 +254,10 @@ namespace DMCStack.Utils
 
         public static string SanitizeDIDLLiteString(string xml)
         {
+            // Some servers emit dlna:dlnaManaged without declaring the dlna prefix, which would
+            // not parse; the declaration is added beside the upnp one, as Server's browse does.
+            if (xml.Contains("dlna:dlnaManaged") && !xml.Contains("xmlns:dlna="))
+                xml = xml.Replace("xmlns:upnp=\"urn:schemas-upnp-org:metadata-1-0/upnp/\"", "xmlns:upnp=\"urn:schemas-upnp-org:metadata-1-0/upnp/\" xmlns:dlna=\"urn:schemas-upnp-org:metadata-1-5/dlna/\"");
             XmlDocument xmlData = new XmlDocument();
             // A null XmlResolver stops external entities and DTDs from being fetched.
             xmlData.XmlResolver = null;

@@ -47,6 +47,22 @@ namespace DMCStack.Tests
         }
 
         [Fact]
+        public void AnExclusionSettingEndingInASemicolonExcludesOnlyItsClasses()
+        {
+            const string Udn = "uuid:11111111-2222-3333-4444-0000000000a7";
+            using (var device = new StandInServer(Udn, TestEnvironment.Library))
+            {
+                TestEnvironment.UseDevices(device);
+                var aggregation = new LibraryAggregation { ExcludeClassString = UserSettings.Instance.ExcludingClassesFromAggregation + ";" };
+                var recorder = new Recorder(aggregation);
+
+                recorder.Aggregate(new ServerManager().FindByUDN(Udn));
+
+                Assert.Equal(new[] { "song", "clip", "photo", "albumsong" }, recorder.Added.Select(i => i.Id));
+            }
+        }
+
+        [Fact]
         public void LoadsTheCacheInsteadOfBrowsingUntilItExpires()
         {
             const string Udn = "uuid:11111111-2222-3333-4444-0000000000a2";

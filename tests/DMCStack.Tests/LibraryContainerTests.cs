@@ -2,8 +2,11 @@ namespace DMCStack.Tests
 {
     using System.IO;
     using System.Linq;
+    using System.Reflection;
     using System.Runtime.Serialization.Formatters.Binary;
     using DMCStack.Common;
+    using DMCStack.MediaServer;
+    using DMCStack.Utils;
     using UPNPAVTOOLKITlib;
     using Xunit;
 
@@ -54,6 +57,41 @@ namespace DMCStack.Tests
             Assert.Equal(9000000, copy.Lsize);
             Assert.Equal("1280x720", copy.Resolution);
             Assert.Equal(clip.ArtUri, copy.ArtUri);
+        }
+
+        [Fact]
+        public void ReadsDidlLiteThatUsesTheDlnaPrefixWithoutDeclaringIt()
+        {
+            string didl = TestEnvironment.Library.Replace("<dc:title>Music</dc:title>", "<dc:title>Music</dc:title><dlna:dlnaManaged>00000004</dlna:dlnaManaged>");
+            var objects = new UPnPObjectCollectionClass();
+
+            objects.Init(Helper.SanitizeDIDLLiteString(didl));
+
+            Assert.Equal("Music", new LibraryContainer { InternalObject = objects.Cast<IUPnPObject>().Single(o => o.Id == "music") }.Title);
+        }
+
+        /// <summary>
+        /// FinishLoad is what PlayListItem runs before it reads an entry's resources.
+        /// </summary>
+        [Fact]
+        public void FinishLoadWaitsForAnUnavailableDeviceAndThenReadsTheEntry()
+        {
+            const string Udn = "uuid:11111111-2222-3333-4444-0000000000c1";
+            var entry = new LibraryContainer(new ServerManager()) { UniqueDeviceName = Udn, Id = "song" };
+            MethodInfo finishLoad = typeof(LibraryContainer).GetMethod("FinishLoad", BindingFlags.NonPublic | BindingFlags.Instance);
+            TestEnvironment.UseDevices();
+
+            finishLoad.Invoke(entry, null);
+
+            Assert.Null(entry.Server);
+            using (var device = new StandInServer(Udn, TestEnvironment.Library))
+            {
+                TestEnvironment.UseDevices(device);
+                finishLoad.Invoke(entry, null);
+
+                Assert.Equal(Udn, entry.Server.UniqueDeviceName);
+                Assert.Equal("First Song", entry.Title);
+            }
         }
 
         private static LibraryContainer FromLibrary(string id)
