@@ -140,9 +140,9 @@ namespace DMCStack.Formats
         }
 
         /// <summary>
-        /// http sorts before rtsp, and equal sizes tie. Aspect ratio is truncated to one decimal,
-        /// so 1920x1080 and 1280x720 both give 1.7, and the larger area comes first. Otherwise the
-        /// wider ratio sorts first.
+        /// http sorts before rtsp, and equal sizes tie. An unknown (empty) size sorts after a known
+        /// one. Aspect ratio is truncated to one decimal, so 1920x1080 and 1280x720 both give 1.7,
+        /// and the larger area comes first. Otherwise the wider ratio sorts first.
         /// </summary>
         private int BestMatch(Resolution a, Resolution b)
         {
@@ -157,6 +157,11 @@ namespace DMCStack.Formats
             if (a.Size == b.Size)
             {
                 return 0;
+            }
+            // 0/0 gives no ratio to compare.
+            if (a.Size.IsEmpty || b.Size.IsEmpty)
+            {
+                return a.Size.IsEmpty ? 1 : -1;
             }
             double num = Math.Truncate((double)(((double)a.Size.Width) / ((double)a.Size.Height)) * 10.0) / 10.0;
             double num2 = Math.Truncate((double)(((double)b.Size.Width) / ((double)b.Size.Height)) * 10.0) / 10.0;

@@ -56,11 +56,15 @@ namespace DMCStack.MediaRenderer
             if((val == null && _value == null) || (val != null && val.Equals(_newValue)))
                 return;
 
-            // reset this, you've now been told at least once.
-            fFirstValueChange = false;
+            // The first change is raised at once; later ones wait for the timer.
+            if (fFirstValueChange)
+            {
+                // reset this, you've now been told at least once.
+                fFirstValueChange = false;
 
-            _value = val;
-            PropertyChanged(this, new PropertyChangedEventArgs("Value"));
+                _value = val;
+                PropertyChanged(this, new PropertyChangedEventArgs("Value"));
+            }
 
             // Don't want to step on our toes
             _newValue = val;

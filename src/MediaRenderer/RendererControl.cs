@@ -287,12 +287,8 @@ namespace DMCStack.MediaRenderer
 
                 Uri devAccessURL = new Uri(idda.GetDocumentURL());
 
-                System.Threading.AutoResetEvent ev;
-
                 IAsyncResult ar;
               ar = tc.BeginConnect(devAccessURL.Host, devAccessURL.Port, null, null);
-
-                ev = new System.Threading.AutoResetEvent(false);
 
                  if ((ar.AsyncWaitHandle.WaitOne(1000) == false) || (ar.IsCompleted == false))
                 {
@@ -660,6 +656,7 @@ namespace DMCStack.MediaRenderer
                     // eventsAttached makes it subscribe again.
                     this.connID = -1;
                     this.rendererClass.Unadvise(this.rendererInstanceId, this);
+                    transport.Unadvise(this.transportInstanceId, this);
                     this.eventsAttached = false;
                 }
 
@@ -856,7 +853,7 @@ namespace DMCStack.MediaRenderer
                 GetStateFromRenderer();
                 this.renderer.Update("TransportState", currentState);
                 transport.GetCurrentTransportActions((uint)this.transportInstanceId, ref this.currentActions);
-                this.renderer.Update("TransportActions", this.currentActions);
+                this.renderer.Update("CurrentTransportActions", this.currentActions);
                 this.eventsAttached = true;
             }
         }

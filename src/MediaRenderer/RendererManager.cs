@@ -44,8 +44,8 @@ namespace DMCStack.MediaRenderer
 
         public Renderer FindByUDN(string udn)
         {
-            // This is a one-off lookup. A device found here overwrites any existing map entry, and
-            // no observers are notified.
+            // This is a one-off lookup. A renderer already in the map, as discovery made it with
+            // its control, is kept and returned; no observers are notified.
             UPnPFinder finder = new UPnPFinder();
             var dev = finder.FindByUDN(udn);
 
@@ -61,8 +61,13 @@ namespace DMCStack.MediaRenderer
                     Description = device.Description,
                     IPAddress =  Helper.GetDeviceIPAddress((UPNPAVTOOLKITlib.IUPnPDevice)dev)
                 };
-                // The map is written without taking the lock that the other members use.
-                RendererMap[device.UniqueDeviceName] = rend;
+                lock (RendererMap)
+                {
+                    Renderer stored;
+                    if (RendererMap.TryGetValue(device.UniqueDeviceName, out stored))
+                        return stored;
+                    RendererMap[device.UniqueDeviceName] = rend;
+                }
                 return rend;
             }
             return null;
@@ -115,9 +120,11 @@ namespace DMCStack.MediaRenderer
 
         public List<Renderer> GetRenderers()
         {
-            // This takes a snapshot without locking, so it can race with callbacks that add or
-            // remove entries.
-            return RendererMap.Values.ToList();
+            // The snapshot is taken under the lock that the discovery callbacks take.
+            lock (RendererMap)
+            {
+                return RendererMap.Values.ToList();
+            }
         }
 
         void RendererAdded(int lFindData, UPnPDevice pDevice, ref Guid pIntf)

@@ -446,14 +446,13 @@ namespace DMCStack.MediaRenderer
             StringBuilder builder = new StringBuilder();
             builder.Append("(");
             builder.Append(DateTime.Now + "," + action);
-            // A null argument throws here at arg.ToString(), after the device call has already
-            // run.
+            // A null argument, such as a null out-value, is logged as empty text.
             foreach (Object arg in args)
             {
                 // The full argument is appended; the ten-character truncation below only changes
                 // temp, which is never used, so long metadata is logged whole.
                 builder.Append(arg);
-                string temp = arg.ToString();
+                string temp = Convert.ToString(arg);
                 if (temp.Length > 10)
                     temp = temp.Substring(0, 10);
             }

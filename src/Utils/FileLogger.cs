@@ -122,7 +122,12 @@ namespace DMCStack.Utils
                 }
                 catch
                 {
-                    throw;
+                    // An exception here would end the process. The text goes back in front of
+                    // the buffer, and the next flush writes it.
+                    lock (this.localBuffer)
+                    {
+                        this.localBuffer.Insert(0, text);
+                    }
                 }
             }
         }

@@ -244,6 +244,10 @@ namespace DMCStack.Utils
             {
                 return false;
             }
+            finally
+            {
+                client.Close();
+            }
         }
 
         /// <summary>

@@ -76,6 +76,7 @@ namespace DMCStack.Tests
                 Assert.True(manager.Present(Udn));
                 Assert.True(manager.CheckAccess(Udn));
                 Assert.Same(renderer, manager.GetActiveByUDN(Udn));
+                Assert.Same(renderer, manager.FindByUDN(Udn));
                 Assert.Equal(new[] { renderer }, manager.GetRenderers());
                 Assert.Null(manager.FindByUDN("uuid:unknown"));
 
