@@ -25,7 +25,7 @@ namespace DMCStack.Utils
             // initialization, which makes the logger unusable.
             this.currentLevel = (LogLevel)Enum.Parse(typeof(LogLevel), UserSettings.Instance.LogLevel, true);
             this.fileName = Path.Combine(UserSettings.Instance.UserApplicationDirectory, string.Format("EvravelLog_{0:yyyyMMdd_HHmmss}.txt", DateTime.Now));
-            this.localBuffer = new StringBuilder(0x800);
+            this.localBuffer = new StringBuilder(InitialBufferSize);
             this.evtWrite = new AutoResetEvent(false);
             this.thread = new Thread(new ParameterizedThreadStart(this.ThreadFlushProc));
             // As a background thread it does not keep the process alive, so text still buffered at
@@ -94,21 +94,12 @@ namespace DMCStack.Utils
                 // whole buffer is taken at once.
                 this.evtWrite.WaitOne();
                 string text = string.Empty;
-                bool lockTaken = false;
-                try
+                // The buffer is emptied under the lock, so the file write happens outside it and
+                // writers never wait on disk.
+                lock (this.localBuffer)
                 {
-                    // The buffer is emptied under the lock, so the file write happens outside it
-                    // and writers never wait on disk.
-                    Monitor.Enter(this.localBuffer, ref lockTaken);
                     text = this.localBuffer.ToString();
                     this.localBuffer.Length = 0;
-                }
-                finally
-                {
-                    if (lockTaken)
-                    {
-                        Monitor.Exit(this.localBuffer);
-                    }
                 }
                 try
                 {
@@ -138,21 +129,12 @@ namespace DMCStack.Utils
             // value.
             if (level <= this.currentLevel)
             {
-                bool lockTaken = false;
-                try
+                lock (this.localBuffer)
                 {
-                    Monitor.Enter(this.localBuffer, ref lockTaken);
                     this.localBuffer.AppendFormat("{0:yyyy-MM-dd HH:mm:ss.fff} ", DateTime.Now);
                     this.localBuffer.AppendFormat("{0} ", level);
                     this.localBuffer.AppendFormat("{0}", message);
-                    this.localBuffer.AppendFormat("\r\n", new object[0]);
-                }
-                finally
-                {
-                    if (lockTaken)
-                    {
-                        Monitor.Exit(this.localBuffer);
-                    }
+                    this.localBuffer.AppendFormat("\r\n");
                 }
                 this.evtWrite.Set();
             }
