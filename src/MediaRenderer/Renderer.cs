@@ -6,7 +6,6 @@ namespace DMCStack.MediaRenderer
     using System;
     using System.Net;
     using System.Runtime.InteropServices;
-    using System.Threading;
     using UPNPAVTOOLKITlib;
 
     /// <summary>
@@ -15,7 +14,6 @@ namespace DMCStack.MediaRenderer
     /// </summary>
     public class Renderer : IDisposable
     {
-        private StateChangedDelegate stateChanged;
         private IRendererManager rendererManager;
         internal IResolutionSelector resolutionSelector;
 
@@ -33,37 +31,7 @@ namespace DMCStack.MediaRenderer
         internal RendererControl Control { get; set; }
         internal IUPnPDevice InternalDevice { get; set; }
 
-        /// <summary>
-        /// The compare-exchange loop retries until the combined delegate is based on the latest
-        /// value, so concurrent add and remove lose no subscriber.
-        /// </summary>
-        public event StateChangedDelegate StateChanged
-        {
-            add
-            {
-                StateChangedDelegate a = stateChanged;
-                StateChangedDelegate b;
-                do
-                {
-                    b = a;
-                    StateChangedDelegate c = (StateChangedDelegate)Delegate.Combine(b, value);
-                    a = Interlocked.CompareExchange(ref stateChanged, c, b);
-                }
-                while (a != b);
-            }
-            remove
-            {
-                StateChangedDelegate a = stateChanged;
-                StateChangedDelegate b;
-                do
-                {
-                    b = a;
-                    StateChangedDelegate c = (StateChangedDelegate)Delegate.Remove(b, value);
-                    a = Interlocked.CompareExchange(ref stateChanged, c, b);
-                }
-                while (a != b);
-            }
-        }
+        public event StateChangedDelegate StateChanged;
 
         private ILog logger = FileLogger.Instance;
 
@@ -75,9 +43,9 @@ namespace DMCStack.MediaRenderer
 
         internal void Update(string message, string value)
         {
-            if (stateChanged != null)
+            if (StateChanged != null)
             {
-                stateChanged(message, value);
+                StateChanged(message, value);
             }
         }
 
@@ -202,7 +170,7 @@ namespace DMCStack.MediaRenderer
             // An absent device reports false, not null, so callers cannot tell it from unmuted.
             if (!IsValid())
             {
-                return new bool?(false);
+                return false;
             }
             return Control.GetMute();
         }
