@@ -31,7 +31,6 @@ namespace DMCStack.Common
 
         public void Find(string type, UPnPDeviceAdded deviceAdded, UPnPDeviceRemoved deviceRemoved)
         {
-            int num;
             this.deviceAddedCallback = deviceAdded;
             this.deviceRemovedCallback = deviceRemoved;
             try
@@ -41,8 +40,7 @@ namespace DMCStack.Common
                     // The finder is created once and reused. The request header and address family
                     // are applied only here, before its first search.
                     this.deviceFinder = new UPnPDeviceFinderClass();
-                    IUPnPHttpHeaderControl deviceFinder = (IUPnPHttpHeaderControl)this.deviceFinder;
-                    deviceFinder.AddRequestHeaders("User-Agent: DLNADOC/1.50\r\n");
+                    ((IUPnPHttpHeaderControl)this.deviceFinder).AddRequestHeaders("User-Agent: DLNADOC/1.50\r\n");
                     ((IUPnPAddressFamilyControl)this.deviceFinder).SetAddressFamily(1);
                 }
                 else if (this.finderID != 0)
@@ -52,9 +50,8 @@ namespace DMCStack.Common
                 }
                 // This object receives the callbacks. Only the latest search ID is kept, so
                 // Dispose cancels just the most recent Find.
-                num = this.deviceFinder.CreateAsyncFind(type, 0, this);
-                this.finderID = num;
-                this.deviceFinder.StartAsyncFind(num);
+                this.finderID = this.deviceFinder.CreateAsyncFind(type, 0, this);
+                this.deviceFinder.StartAsyncFind(this.finderID);
             }
             catch (SystemException exception)
             {
@@ -80,8 +77,7 @@ namespace DMCStack.Common
                 if (this.deviceFinder == null)
                 {
                     this.deviceFinder = new UPnPDeviceFinderClass();
-                    IUPnPHttpHeaderControl deviceFinder = (IUPnPHttpHeaderControl)this.deviceFinder;
-                    deviceFinder.AddRequestHeaders("User-Agent: DLNADOC/1.50\r\n");
+                    ((IUPnPHttpHeaderControl)this.deviceFinder).AddRequestHeaders("User-Agent: DLNADOC/1.50\r\n");
                     ((IUPnPAddressFamilyControl)this.deviceFinder).SetAddressFamily(1);
                 }
                 return this.deviceFinder.FindByType(type, 0);
@@ -107,8 +103,7 @@ namespace DMCStack.Common
                 if (this.deviceFinder == null)
                 {
                     this.deviceFinder = new UPnPDeviceFinderClass();
-                    IUPnPHttpHeaderControl deviceFinder = (IUPnPHttpHeaderControl)this.deviceFinder;
-                    deviceFinder.AddRequestHeaders("User-Agent: DLNADOC/1.50\r\n");
+                    ((IUPnPHttpHeaderControl)this.deviceFinder).AddRequestHeaders("User-Agent: DLNADOC/1.50\r\n");
                     ((IUPnPAddressFamilyControl)this.deviceFinder).SetAddressFamily(1);
                 }
                 return this.deviceFinder.FindByUDN(udn);

@@ -47,19 +47,18 @@ namespace DMCStack.MediaRenderer
             // This is a one-off lookup. A renderer already in the map, as discovery made it with
             // its control, is kept and returned; no observers are notified.
             UPnPFinder finder = new UPnPFinder();
-            var dev = finder.FindByUDN(udn);
+            var device = finder.FindByUDN(udn);
 
-            if (dev != null)
+            if (device != null)
             {
-                var device = (UPnPDevice)dev;
                 Renderer rend = new Renderer
                 {
                     RendererManager = this,
-                    InternalDevice = (UPNPAVTOOLKITlib.IUPnPDevice)dev,
+                    InternalDevice = (UPNPAVTOOLKITlib.IUPnPDevice)device,
                     UniqueDeviceName = device.UniqueDeviceName,
                     Name = Helper.FormatFriendlyName(device.FriendlyName),
                     Description = device.Description,
-                    IPAddress =  Helper.GetDeviceIPAddress((UPNPAVTOOLKITlib.IUPnPDevice)dev)
+                    IPAddress =  Helper.GetDeviceIPAddress((UPNPAVTOOLKITlib.IUPnPDevice)device)
                 };
                 lock (RendererMap)
                 {

@@ -29,7 +29,7 @@ namespace DMCStack.MediaServer
             get { return _CallbackObservers; }
         }
 
-        #region ISeverManger impl
+        #region IServerManager impl
         /// <summary>
         /// Searches for UPnP MediaServer:1 devices. Results arrive through ServerAdded,
         /// ServerRemoved and ServerSearchComplete.
@@ -48,24 +48,22 @@ namespace DMCStack.MediaServer
         /// </summary>
         public Server FindByUDN(string udn)
         {
-            var capsule = new UPnPFinder();
-            var device = capsule.FindByUDN(udn);
+            var finder = new UPnPFinder();
+            var device = finder.FindByUDN(udn);
             if (device != null)
             {
-                var mdsDevice = (device as UPnPDevice);
-
                 var server = new Server();
                 server.ServerManager = this;
                 server.InternalDevice = (UPNPAVTOOLKITlib.IUPnPDevice)device;
-                server.UniqueDeviceName = mdsDevice.UniqueDeviceName;
-                server.Name = Helper.FormatFriendlyName(mdsDevice.FriendlyName);
-                server.ModelName = mdsDevice.ModelName;
-                server.Description = mdsDevice.Description;
+                server.UniqueDeviceName = device.UniqueDeviceName;
+                server.Name = Helper.FormatFriendlyName(device.FriendlyName);
+                server.ModelName = device.ModelName;
+                server.Description = device.Description;
                 server.IPAddress = Helper.GetDeviceIPAddress((UPNPAVTOOLKITlib.IUPnPDevice)device);
 
                 lock (ServerMap)
                 {
-                    ServerMap[mdsDevice.UniqueDeviceName] = server;
+                    ServerMap[device.UniqueDeviceName] = server;
                 }
 
                 return server;
@@ -138,29 +136,27 @@ namespace DMCStack.MediaServer
         //pIntf:  The network interface on which the device was found
         private void ServerAdded(int lFindData, UPnPDevice pDevice, ref Guid pIntf)
         {
-            UPnPDevice mdsDevice = pDevice as UPnPDevice;
-
-            if (mdsDevice != null)
+            if (pDevice != null)
             {
                 Server theServer = null;
                 lock (ServerMap)
                 {
-                    if (!this.ServerMap.ContainsKey(mdsDevice.UniqueDeviceName))
+                    if (!this.ServerMap.ContainsKey(pDevice.UniqueDeviceName))
                     {
                         //create
                         theServer = new Server
                         {
                             ServerManager = this,
                             InternalDevice = (UPNPAVTOOLKITlib.IUPnPDevice)pDevice,
-                            UniqueDeviceName = mdsDevice.UniqueDeviceName,
-                            Name = Helper.FormatFriendlyName(mdsDevice.FriendlyName),
-                            ModelName = mdsDevice.ModelName,
-                            Description = mdsDevice.Description,
+                            UniqueDeviceName = pDevice.UniqueDeviceName,
+                            Name = Helper.FormatFriendlyName(pDevice.FriendlyName),
+                            ModelName = pDevice.ModelName,
+                            Description = pDevice.Description,
                             NetworkInterfaceAddress = Helper.GetIPAddressForInterface(pIntf),
                             IPAddress = Helper.GetDeviceIPAddress((UPNPAVTOOLKITlib.IUPnPDevice)pDevice)
                         };
 
-                        this.ServerMap.Add(mdsDevice.UniqueDeviceName, theServer);
+                        this.ServerMap.Add(pDevice.UniqueDeviceName, theServer);
                     }
                     else
                     {
@@ -177,7 +173,7 @@ namespace DMCStack.MediaServer
                     Observers.ForEach(o => o.ServerAdded(theServer));
                 }
 
-                Logger.Log(LogLevel.INFO, "ServerAdded {0}, {1}", mdsDevice.UniqueDeviceName, mdsDevice.FriendlyName);
+                Logger.Log(LogLevel.INFO, "ServerAdded {0}, {1}", pDevice.UniqueDeviceName, pDevice.FriendlyName);
             }
         }
 
