@@ -15,12 +15,12 @@ namespace DMCStack.MediaServer
     public class Server : IDisposable
     {
         private bool disposed = false;
-        private IServerManager _serverManger;
+        private IServerManager _serverManager;
         private ILog Logger = FileLogger.Instance;
 
         private ContentDirectoryClass ContentDirectory { get; set; }
 
-        public IServerManager ServerManager { get { return _serverManger; } set { _serverManger = value; } }
+        public IServerManager ServerManager { get { return _serverManager; } set { _serverManager = value; } }
         public IUPnPDevice InternalDevice { get; set; }
         public string UniqueDeviceName { get; set; }
         public string Name { get; set; }
@@ -50,9 +50,7 @@ namespace DMCStack.MediaServer
             if (this.ContentDirectory != null)
                 return this.ContentDirectory;
 
-            ContentDirectoryClass directory = null;
-
-            directory = new ContentDirectoryClass();
+            ContentDirectoryClass directory = new ContentDirectoryClass();
 
             directory.Init(this.InternalDevice);
 
@@ -326,9 +324,9 @@ namespace DMCStack.MediaServer
                 // property searched.
                 String filterStr = String.Format("dc:title contains \"{0}\"", escapedText);
 
-                ContainerInfo ContainerInfo = ContainerValidator.FromServer(this.InternalDevice).GetContainer(lc.Id);
+                ContainerInfo containerInfo = ContainerValidator.FromServer(this.InternalDevice).GetContainer(lc.Id);
 
-                switch (ContainerInfo.SearchKey)
+                switch (containerInfo.SearchKey)
                 {
                     case "Album":
                         filterStr = String.Format("upnp:album contains \"{0}\"", escapedText);
@@ -340,17 +338,17 @@ namespace DMCStack.MediaServer
                         break;
                 }
 
-                uint numberReturned1 = 0;
-                uint totalMatches1 = 0;
-                uint updateID1 = 0;
-                uint BrowseIndex1 = 0;
+                uint numberReturned = 0;
+                uint totalMatches = 0;
+                uint updateID = 0;
+                uint BrowseIndex = 0;
                 while (true)
                 {
                     // Stops once the index reaches the server's reported total. A total of zero is
                     // treated as unknown (the first pass, or a server that reports none), and then
                     // only an empty page ends the loop. Example: a total of 450 is fetched as 200,
                     // 200, 50, stopping at index 450.
-                    if (totalMatches1 != 0 && BrowseIndex1 >= totalMatches1)
+                    if (totalMatches != 0 && BrowseIndex >= totalMatches)
                     {
                         break;
                     }
@@ -359,7 +357,7 @@ namespace DMCStack.MediaServer
                     {
                         // "*" requests every metadata property for each match.
                         lock(this)
-                            directory.Search(lc == null ? "0" : lc.Id, filterStr, "*", BrowseIndex1, 200, String.Empty, out result, out numberReturned1, out totalMatches1, out updateID1);
+                            directory.Search(lc == null ? "0" : lc.Id, filterStr, "*", BrowseIndex, 200, String.Empty, out result, out numberReturned, out totalMatches, out updateID);
                     }
                     catch (COMException e)
                     {
@@ -367,10 +365,10 @@ namespace DMCStack.MediaServer
                         break;
                     }
 
-                    if (numberReturned1 == 0)
+                    if (numberReturned == 0)
                         break;
                     else
-                        BrowseIndex1 = BrowseIndex1 + numberReturned1;
+                        BrowseIndex = BrowseIndex + numberReturned;
 
                     // Use the UPnPObjectCollection object to parse returned metadata like any other
                     UPnPObjectCollectionClass objects = new UPnPObjectCollectionClass();
