@@ -231,8 +231,8 @@ namespace DMCStack.MediaRenderer
              * (e.g. not allow the user to navigate until the track duration is known).
              */
             uint track = 0;
-            int trackhandle = 0;
-            int relcount = 0; 
+            int relCount = 0;
+            int absCount = 0;
             string metadata = String.Empty;
             string trackDuration = String.Empty;
             string relTime = String.Empty;
@@ -255,14 +255,13 @@ namespace DMCStack.MediaRenderer
                 if (state == PlayState.Play || state == PlayState.Pause)
                 {
                     transport.GetPositionInfo((uint)this.transportInstanceId, ref track, ref trackDuration, ref metadata,
-                                              ref trackUri, ref relTime, ref absTime, ref trackhandle, ref relcount);
-                    // Despite the variable name, this holds the track duration: "00:03:25" parses
-                    // to 205 s. If the device reports zero, the duration chosen at Play time is
-                    // used instead.
-                    TimeSpan currPos = TimeSpan.Parse(trackDuration);
-                    if (currPos.TotalSeconds == 0)
-                        currPos = currentTrackDuration;
-                    return new PlayListItemPosition(currPos, TimeSpan.Parse(relTime));
+                                              ref trackUri, ref relTime, ref absTime, ref relCount, ref absCount);
+                    // "00:03:25" parses to 205 s. If the device reports zero, the duration chosen
+                    // at Play time is used instead.
+                    TimeSpan duration = TimeSpan.Parse(trackDuration);
+                    if (duration.TotalSeconds == 0)
+                        duration = currentTrackDuration;
+                    return new PlayListItemPosition(duration, TimeSpan.Parse(relTime));
                 }
             }
             catch (SystemException e)
@@ -287,8 +286,7 @@ namespace DMCStack.MediaRenderer
 
                 Uri devAccessURL = new Uri(idda.GetDocumentURL());
 
-                IAsyncResult ar;
-              ar = tc.BeginConnect(devAccessURL.Host, devAccessURL.Port, null, null);
+                IAsyncResult ar = tc.BeginConnect(devAccessURL.Host, devAccessURL.Port, null, null);
 
                  if ((ar.AsyncWaitHandle.WaitOne(1000) == false) || (ar.IsCompleted == false))
                 {
@@ -301,7 +299,7 @@ namespace DMCStack.MediaRenderer
                 tc.EndConnect(ar);
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Unsubscribing, nulling connectionManager and resetting the ids makes the next
                 // ReattachEvents rebuild the connection manager and prepare a new connection with
@@ -480,10 +478,10 @@ namespace DMCStack.MediaRenderer
         /// </summary>
         internal string GetProtocolSinkInfo()
         {
-            string li2 = string.Empty;
-            string li3 = string.Empty;
-            this.connectionManager.GetProtocolInfo(ref li2, ref li3);
-            return li3;
+            string sourceInfo = string.Empty;
+            string sinkInfo = string.Empty;
+            this.connectionManager.GetProtocolInfo(ref sourceInfo, ref sinkInfo);
+            return sinkInfo;
         }
 
         public bool Play(PlayListItem item)
@@ -546,15 +544,15 @@ namespace DMCStack.MediaRenderer
                     UPNPAVTOOLKITlib.ContentDirectoryClass contentDirectory = new UPNPAVTOOLKITlib.ContentDirectoryClass();
                     contentDirectory.Init(item.LibraryContainer.Server.InternalDevice);
                     Result = item.LibraryContainer.Metadata;
-                    uint pdwTotalMatches = 0;
-                    uint pud = 0;
-                    uint puId = 0;
+                    uint numberReturned = 0;
+                    uint totalMatches = 0;
+                    uint updateId = 0;
                     try
                     {
                         // Asks the server for the single metadata record of this object, with all
                         // properties. If Browse throws, empty metadata is sent rather than the
                         // cached value.
-                        contentDirectory.Browse(item.LibraryContainer.Id, "BrowseMetadata", "*", 0, 1, string.Empty, out Result, out pdwTotalMatches, out pud, out puId);
+                        contentDirectory.Browse(item.LibraryContainer.Id, "BrowseMetadata", "*", 0, 1, string.Empty, out Result, out numberReturned, out totalMatches, out updateId);
                     }
                     catch
                     {
@@ -720,22 +718,22 @@ namespace DMCStack.MediaRenderer
                 }
                 try
                 {
-                    uint tnr = 0;
-                    string TotalTime, RecordMedium, PlayMedium, RecordMediumWP, WriteMediumStatus, CurTrackMetaData, CurURI, RelCount;
+                    uint nrTracks = 0;
+                    string mediaDuration, currentURI, currentURIMetaData, nextURI, nextURIMetaData, playMedium, recordMedium, writeStatus;
 
-                    TotalTime = RecordMedium = PlayMedium = RecordMediumWP = WriteMediumStatus = CurTrackMetaData = CurURI = RelCount = string.Empty;
+                    mediaDuration = currentURI = currentURIMetaData = nextURI = nextURIMetaData = playMedium = recordMedium = writeStatus = string.Empty;
 
-                    transport.GetMediaInfo((uint)this.transportInstanceId, ref tnr, ref TotalTime, ref RecordMedium, ref CurTrackMetaData, ref PlayMedium,
-                                            ref CurURI, ref WriteMediumStatus, ref RecordMediumWP, ref RelCount);
+                    transport.GetMediaInfo((uint)this.transportInstanceId, ref nrTracks, ref mediaDuration, ref currentURI, ref currentURIMetaData, ref nextURI,
+                                            ref nextURIMetaData, ref playMedium, ref recordMedium, ref writeStatus);
 
                     // A zero media duration means the device doesn't know the length yet. An empty
                     // string fails to parse and also ends in false via the catch.
-                    if (TimeSpan.Parse(TotalTime).TotalSeconds == 0)
+                    if (TimeSpan.Parse(mediaDuration).TotalSeconds == 0)
                         return false;
 
-                    PlayState Status = this.GetCurrentState();
+                    PlayState state = this.GetCurrentState();
 
-                    if (Status == PlayState.Play)
+                    if (state == PlayState.Play)
                     {
                         string transQueue = string.Empty;
                         int z = 1; // avoid device errors - just force 1 access,...  to lessen ammount of errors
