@@ -449,12 +449,7 @@ namespace DMCStack.MediaRenderer
             // A null argument, such as a null out-value, is logged as empty text.
             foreach (Object arg in args)
             {
-                // The full argument is appended; the ten-character truncation below only changes
-                // temp, which is never used, so long metadata is logged whole.
                 builder.Append(arg);
-                string temp = Convert.ToString(arg);
-                if (temp.Length > 10)
-                    temp = temp.Substring(0, 10);
             }
             builder.Append(")");
             logger.Log(LogLevel.DEBUG, "Action: {0}", builder.ToString());
