@@ -524,7 +524,7 @@ namespace DMCStack.Common
                     // is then left unset.
                     Size = internalObject.GetPropertyString("res@size", 0);
                     // The server marks its root with parent "-1".
-                    IsTopLevel = internalObject.ParentID == "-1" ? true : false;
+                    IsTopLevel = internalObject.ParentID == "-1";
                     IsContainer = internalObject.Container;
                     // Container classes must match exactly, while item classes use Contains so
                     // subclasses such as "object.item.audioItem.musicTrack" also count.
@@ -880,8 +880,8 @@ namespace DMCStack.Common
                 cds = GetContentDirectory(Server.InternalDevice);
                 string result = string.Empty;
                 uint numberReturned = 0u;
-                uint totalMatches;
-                uint updateId = totalMatches = 0u;
+                uint totalMatches = 0u;
+                uint updateId = 0u;
                 try
                 {
                     // Browse calls on one server are serialized through the Server object.
@@ -892,11 +892,10 @@ namespace DMCStack.Common
                         cds.Browse(Id, "BrowseMetadata", "*", 0u, 1u, string.Empty, out result, out numberReturned, out totalMatches, out updateId);
                     }
                 }
-                catch (COMException ex)
+                catch (COMException)
                 {
                     // A failed Browse leaves the result empty, so Init below throws and the entry
                     // is not marked loaded.
-                    int errorCode = ex.ErrorCode;
                 }
                 UPnPObjectCollectionClass objects = new UPnPObjectCollectionClass();
                 Metadata = result;
@@ -948,8 +947,7 @@ namespace DMCStack.Common
         /// </summary>
         private ContentDirectoryClass GetContentDirectory(IUPnPDevice device)
         {
-            ContentDirectoryClass retVal = null;
-            retVal = new ContentDirectoryClass();
+            ContentDirectoryClass retVal = new ContentDirectoryClass();
             retVal.Init(device);
             return retVal;
         }
