@@ -378,13 +378,8 @@ namespace DMCStack.MediaServerAggregation
                     itemColl = new UPnPObjectCollectionClass();
                     // Browse for container.folder sometimes includes trash XML chars
                     // such as 0x1 0x15 0xB, which cause an INVALID_XML_CHARACTER exception when itemColl init.
-                    string tempString = "";
-                    tempString = Helper.SanitizeDIDLLiteString(bstrResult);
-                    // Init can throw on control characters the server leaves in the DIDL-Lite,
-                    // which is why the result is sanitized first.
-                    itemColl.Init(tempString);
+                    itemColl.Init(Helper.SanitizeDIDLLiteString(bstrResult));
                     bstrResult = null;
-                    tempString = null;
                 }
                 catch (System.Runtime.InteropServices.COMException e)
                 {
@@ -542,20 +537,20 @@ namespace DMCStack.MediaServerAggregation
                     {
                         if (item.LibraryContainer.IsMusicItem)
                         {
-                            foundResult = this.UpdateCollectionItems2(totalCollection, item.LibraryContainer.Server, curServer, "14", string.Empty, false, cacheExist, item);
+                            foundResult = this.UpdateCollectionItemsUntilFound(totalCollection, item.LibraryContainer.Server, curServer, "14", string.Empty, false, cacheExist, item);
                         }
                         else if (item.LibraryContainer.IsVideoItem)
                         {
-                            foundResult = this.UpdateCollectionItems2(totalCollection, item.LibraryContainer.Server, curServer, "15", string.Empty, false, cacheExist, item);
+                            foundResult = this.UpdateCollectionItemsUntilFound(totalCollection, item.LibraryContainer.Server, curServer, "15", string.Empty, false, cacheExist, item);
                         }
                         else if (item.LibraryContainer.IsPhotoItem)
                         {
-                            foundResult = this.UpdateCollectionItems2(totalCollection, item.LibraryContainer.Server, curServer, "16", string.Empty, false, cacheExist, item);
+                            foundResult = this.UpdateCollectionItemsUntilFound(totalCollection, item.LibraryContainer.Server, curServer, "16", string.Empty, false, cacheExist, item);
                         }
                     }
                     else
                     {
-                        foundResult = this.UpdateCollectionItems2(totalCollection, item.LibraryContainer.Server, curServer, "0", string.Empty, false, cacheExist, item);
+                        foundResult = this.UpdateCollectionItemsUntilFound(totalCollection, item.LibraryContainer.Server, curServer, "0", string.Empty, false, cacheExist, item);
                     }
                 }
 
@@ -568,7 +563,7 @@ namespace DMCStack.MediaServerAggregation
         }
 
 
-        private bool UpdateCollectionItems2(LibraryCollection collection, Server server, Server serverForBrowse, string targetID, string path, bool inStorageFolder, bool isCacheExists, PlayListItem pItem)
+        private bool UpdateCollectionItemsUntilFound(LibraryCollection collection, Server server, Server serverForBrowse, string targetID, string path, bool inStorageFolder, bool isCacheExists, PlayListItem pItem)
         {
             bool outFound = false;
 
@@ -616,12 +611,8 @@ namespace DMCStack.MediaServerAggregation
 
                         // Browse for container.folder sometimes includes trash XML chars
                         // such as 0x1 0x15 0xB, which cause an INVALID_XML_CHARACTER exception when itemColl init.
-                        string tempString = "";
-                        tempString = Helper.SanitizeDIDLLiteString(bstrResult);
-
-                        itemColl.Init(tempString);
+                        itemColl.Init(Helper.SanitizeDIDLLiteString(bstrResult));
                         bstrResult = null;
-                        tempString = null;
                     }
                     catch (System.Runtime.InteropServices.COMException e)
                     {
@@ -699,9 +690,7 @@ namespace DMCStack.MediaServerAggregation
 
                             if (isExcluded == false)
                             {
-                                string pathx = path + "\\" + item.Title;
-
-                                outFound = this.UpdateCollectionItems2(collection, server, serverForBrowse, item.Id, pathx, item.Class.Contains("container.storageFolder"), isCacheExists, pItem);
+                                outFound = this.UpdateCollectionItemsUntilFound(collection, server, serverForBrowse, item.Id, path + "\\" + item.Title, item.Class.Contains("container.storageFolder"), isCacheExists, pItem);
                                 if (outFound)
                                 {
                                     break;
@@ -833,8 +822,7 @@ namespace DMCStack.MediaServerAggregation
         {
             LibraryCollection cachedColl = null;
 
-            string fileName;
-            fileName = this.FindFirstCacheFile(server);
+            string fileName = this.FindFirstCacheFile(server);
 
             if (fileName != string.Empty)
             {
@@ -1151,7 +1139,7 @@ namespace DMCStack.MediaServerAggregation
                 // Runs on the worker thread that just finished, because the ThreadInfo raises
                 // ThreadCompleted at the end of ThreadProc. That is why threadList is taken before
                 // threadQueue here, the same order StartAggregation uses.
-                foundThreadInfo = this.threadList.FirstOrDefault(ts => ts.Equals((ThreadInfo)sender));
+                foundThreadInfo = this.threadList.FirstOrDefault(ts => ts.Equals(sender));
                 if (foundThreadInfo != null)
                 {
                     if (this.AggregationCompleted != null)
