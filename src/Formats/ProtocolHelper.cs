@@ -36,33 +36,33 @@ namespace DMCStack.Formats
         /// </summary>
         public static Resolution.ProtocolInfoSubstring IsMatch(string s1, string s2)
         {
-            Resolution.ProtocolInfoSubstring noMatch = Resolution.ProtocolInfoSubstring.NONE;
+            Resolution.ProtocolInfoSubstring result = Resolution.ProtocolInfoSubstring.NONE;
             try
             {
-                string[] strArray = s1.Split(new char[] { ':' });
-                string[] strArray2 = s2.Split(new char[] { ':' });
+                string[] parts1 = s1.Split(new char[] { ':' });
+                string[] parts2 = s2.Split(new char[] { ':' });
                 int index = 0;
                 while (index < 3)
                 {
-                    if (strArray[index] != "*" && strArray2[index] != "*" && strArray[index] != strArray2[index])
+                    if (parts1[index] != "*" && parts2[index] != "*" && parts1[index] != parts2[index])
                     {
-                        return noMatch;
+                        return result;
                     }
                     index++;
                 }
-                noMatch = Resolution.ProtocolInfoSubstring.THREE;
-                if (strArray[3] == "*" || strArray2[3] == "*")
+                result = Resolution.ProtocolInfoSubstring.THREE;
+                if (parts1[3] == "*" || parts2[3] == "*")
                 {
-                    noMatch = Resolution.ProtocolInfoSubstring.FOUR;
-                    return noMatch;
+                    result = Resolution.ProtocolInfoSubstring.FOUR;
+                    return result;
                 }
-                strArray = strArray[3].Split(new char[] { ';' });
-                strArray2 = strArray2[3].Split(new char[] { ';' });
+                parts1 = parts1[3].Split(new char[] { ';' });
+                parts2 = parts2[3].Split(new char[] { ';' });
 
                 Dictionary<string, string> d1 = new Dictionary<string, string>();
                 Dictionary<string, string> d2 = new Dictionary<string, string>();
 
-                foreach (string s in strArray)
+                foreach (string s in parts1)
                 {
                     string[] kv = s.Split(new char[] { '=' });
                     if (kv.Length == 2)
@@ -73,7 +73,7 @@ namespace DMCStack.Formats
                     }
                 }
 
-                foreach (string s in strArray2)
+                foreach (string s in parts2)
                 {
                     string[] kv = s.Split(new char[] { '=' });
                     if (kv.Length == 2)
@@ -85,50 +85,49 @@ namespace DMCStack.Formats
                 if (d1.ContainsKey("DLNA.ORG_PN") && d2.ContainsKey("DLNA.ORG_PN") &&
                     d1["DLNA.ORG_PN"] == d2["DLNA.ORG_PN"])
                 {
-                    noMatch = Resolution.ProtocolInfoSubstring.FOUR;
-                    return noMatch;
+                    result = Resolution.ProtocolInfoSubstring.FOUR;
+                    return result;
                 }
-                return noMatch;
+                return result;
             }
             catch
             {
-                return noMatch;
+                return result;
             }
         }
 
         public List<Resolution> GetPossibleMatches(IEnumerable<Resolution> resolutions)
         {
-            List<Resolution> list = null;
-            List<Resolution> list2 = new List<Resolution>();
-            List<Resolution> list3 = new List<Resolution>();
-            bool flag = false;
+            List<Resolution> originalMatches = new List<Resolution>();
+            List<Resolution> convertedMatches = new List<Resolution>();
+            bool isOriginal = false;
             foreach (Resolution resolution in resolutions)
             {
                 // Resources without "CI=1" are accepted at THREE or FOUR; those with it need FOUR.
                 // The break adds each resource at most once. MatchPart holds the result of the
                 // last sink entry tried.
-                flag = !resolution.Protocol.Contains("CI=1");
+                isOriginal = !resolution.Protocol.Contains("CI=1");
                 foreach (ProtocolInfo info in protocolInfos)
                 {
                     resolution.MatchPart = IsMatch(resolution.Protocol, info.OriginalString);
-                    if (flag)
+                    if (isOriginal)
                     {
                         if ((resolution.MatchPart == Resolution.ProtocolInfoSubstring.THREE) || (resolution.MatchPart == Resolution.ProtocolInfoSubstring.FOUR))
                         {
-                            list2.Add(resolution);
+                            originalMatches.Add(resolution);
                             break;
                         }
                         continue;
                     }
                     if (resolution.MatchPart == Resolution.ProtocolInfoSubstring.FOUR)
                     {
-                        list3.Add(resolution);
+                        convertedMatches.Add(resolution);
                         break;
                     }
                 }
             }
             // When any "CI=1" resource fully matched, only those are returned.
-            list = (list3.Count > 0) ? list3 : list2;
+            List<Resolution> list = (convertedMatches.Count > 0) ? convertedMatches : originalMatches;
             // A null item gets the video ordering. LibraryContainer itself is not null-checked.
             if ((playListItem != null) && playListItem.LibraryContainer.IsMusicItem)
             {
@@ -163,9 +162,9 @@ namespace DMCStack.Formats
             {
                 return a.Size.IsEmpty ? 1 : -1;
             }
-            double num = Math.Truncate((double)(((double)a.Size.Width) / ((double)a.Size.Height)) * 10.0) / 10.0;
-            double num2 = Math.Truncate((double)(((double)b.Size.Width) / ((double)b.Size.Height)) * 10.0) / 10.0;
-            if (num == num2)
+            double ratioA = Math.Truncate((double)a.Size.Width / a.Size.Height * 10.0) / 10.0;
+            double ratioB = Math.Truncate((double)b.Size.Width / b.Size.Height * 10.0) / 10.0;
+            if (ratioA == ratioB)
             {
                 if ((a.Size.Height * a.Size.Width) >= (b.Size.Height * b.Size.Width))
                 {
@@ -173,7 +172,7 @@ namespace DMCStack.Formats
                 }
                 return 1;
             }
-            if (!(num < num2))
+            if (!(ratioA < ratioB))
             {
                 return -1;
             }
@@ -193,7 +192,7 @@ namespace DMCStack.Formats
             {
                 return -1;
             }
-            if ((a.Bitrate >= b.Bitrate) && (a.Bitrate <= b.Bitrate))
+            if (a.Bitrate == b.Bitrate)
             {
                 return 0;
             }

@@ -114,8 +114,7 @@ namespace DMCStack.Formats
                 foreach (Resolution res in matches)
                     logger.Log(LogLevel.DEBUG, "SelectedResolutions {0}\n", res.ToString());
             }
-            Resolution res2play = matches[0];
-            return res2play;
+            return matches[0];
         }
     }
 }
