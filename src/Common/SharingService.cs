@@ -26,10 +26,10 @@ namespace DMCStack.Common
                 this.logger.Log(LogLevel.CRITICAL, "Failed to find Interop.WMLSS.dll.", exception);
                 throw new ApplicationException("Failed to find Interop.WMLSS.dll.", exception);
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                this.logger.Log(LogLevel.CRITICAL, "Failed to get current media sharing state.", exception2);
-                throw new ApplicationException("Failed to get current media sharing state.", exception2);
+                this.logger.Log(LogLevel.CRITICAL, "Failed to get current media sharing state.", exception);
+                throw new ApplicationException("Failed to get current media sharing state.", exception);
             }
         }
 

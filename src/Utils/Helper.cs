@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Xml;
 using UPNPLib;
 using DMCStack.Formats;
-using ExtenstionMethods = DMCStack.Common.ExtensionMethods;
 using System.Diagnostics;
 using System.Globalization;
 using System.ComponentModel;
@@ -311,7 +310,7 @@ namespace DMCStack.Utils
                     }
                 }
             }
-            catch { xmlData = null; }
+            catch { }
             return xmlRating;
         }
 
