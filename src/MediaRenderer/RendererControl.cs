@@ -461,7 +461,7 @@ namespace DMCStack.MediaRenderer
                 {
                     ushort val = 0;
                     this.rendererClass.GetVolume((uint)this.rendererInstanceId, "Master", ref val);
-                    return (double)val;
+                    return val;
                 }
                 catch (SystemException e)
                 {
@@ -501,9 +501,9 @@ namespace DMCStack.MediaRenderer
                 return false;
             try
             {
-                // The cast forces a reference comparison. Only the very same item object resumes
-                // from pause; an equal but different object restarts playback.
-                if (this.CanResume && (object)item == (object)this.currentItem)
+                // Only the very same item object resumes from pause; any other item restarts
+                // playback.
+                if (this.CanResume && item == this.currentItem)
                 {
                     return this.Resume(item);
                 }
